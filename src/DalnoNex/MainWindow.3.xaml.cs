@@ -93,9 +93,9 @@ public partial class MainWindow : Window
         var auth = new AuthDialog(this, static (_, _, _) => Task.CompletedTask);
         auth.Show();
         await CaptureViewAsync(auth, Path.Combine(folder, "login.png"));
-        auth.PreviewMode(register: true);
+        auth.PreviewMode(registration: true);
         await CaptureViewAsync(auth, Path.Combine(folder, "register.png"));
-        var checks = await auth.PreviewInputChecksAsync(ShowNotice);
+        var checks = await auth.PreviewInputChecksAsync(name => CaptureViewAsync(auth, Path.Combine(folder, name)));
         File.WriteAllText(Path.Combine(folder, "input-checks.json"), JsonSerializer.Serialize(checks));
         auth.Close();
         await CheckUiBehaviorAsync(folder);

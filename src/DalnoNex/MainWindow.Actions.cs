@@ -46,11 +46,11 @@ public partial class MainWindow
                         return await client.FetchAsync(url, device, ct).ConfigureAwait(false);
                     }, accounts.GetTrialStatusAsync);
                 var result = await sync.LoadAsync(token, deviceId, lifetime.Token);
-                if (!IsCurrentRefresh(token, currentProfile, cachedUrl)) return;
+                if (!CanApplyAccountRefresh(token, currentProfile, cachedUrl)) return;
                 if (!await operation.WaitAsync(0)) return;
                 try
                 {
-                    if (!IsCurrentRefresh(token, currentProfile, cachedUrl)) return;
+                    if (!CanApplyAccountRefresh(token, currentProfile, cachedUrl)) return;
                     if (tunnel.IsRunning)
                     {
                         if (!silent)

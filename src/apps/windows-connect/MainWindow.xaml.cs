@@ -43,6 +43,7 @@ public partial class MainWindow : Window
     private string motionState = "";
     private readonly AccountApi accounts = new();
     private readonly CancellationTokenSource lifetime = new();
+    private readonly bool autoTun;
     private DateTimeOffset lastAccountSync = DateTimeOffset.MinValue;
     private string activity = "Выполняем запрос…";
     private readonly Dictionary<string, ServerRow> serverRows = [];
@@ -57,7 +58,9 @@ public partial class MainWindow : Window
     public MainWindow(bool autoTun = false)
     {
         InitializeComponent();
-        SizeChanged += (_, _) => RenderConnection();
+        this.autoTun = autoTun;
+        var hooks = new WindowHooks { owner = this, autoTun = autoTun };
+        SizeChanged += hooks.Window_SizeChanged;
         SourceInitialized += (_, _) =>
         {
             var rounded = 2;
@@ -73,31 +76,25 @@ public partial class MainWindow : Window
             Icon = Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? Drawing.SystemIcons.Application,
             Visible = !App.Preview
         };
-        tray.DoubleClick += (_, _) => ShowFromTray();
+        tray.DoubleClick += hooks.TrayOpenRequested;
         var menu = new Forms.ContextMenuStrip();
-        menu.Items.Add("Открыть Cosmos", null, (_, _) => ShowFromTray());
-        menu.Items.Add("Отключиться", null, async (_, _) => await ConnectAsync());
-        menu.Items.Add("Выйти", null, async (_, _) => await ExitAsync());
+        menu.Items.Add("Открыть Cosmos", null, hooks.TrayOpenRequested);
+        menu.Items.Add("Отключиться", null, OnTrayStopClickAsync);
+        menu.Items.Add("Выйти", null, OnTrayExitClickAsync);
         tray.ContextMenuStrip = menu;
-        Closing += (_, e) =>
-        {
-            if (!exiting && settings.CloseToTray)
-            {
-                e.Cancel = true;
-                Hide();
-            }
-        };
+        Closing += OnClosingAsync;
         TunRadio.IsChecked = settings.Tun;
         ProxyRadio.IsChecked = !settings.Tun;
         TrayCheck.IsChecked = settings.CloseToTray;
         initialized = true;
         timer.Tick += (_, _) => Render();
+        timer.Tick += OnTimerTick;
         timer.Start();
         if (App.Preview) PreviewData();
         Render();
         Page("home");
-        Activated += async (_, _) => { if (initialized && startupReady && SignedIn && DateTimeOffset.UtcNow - lastAccountSync > TimeSpan.FromSeconds(60)) await RefreshAccountAsync(false); };
-        Loaded += async (_, _) => { startupReady = true; if (update is null) await CheckUpdateAsync(); if (SignedIn) await RefreshAccountAsync(false); };
+        Activated += OnActivatedAsync;
+        Loaded += OnLoadedAsync;
     }
 
     private void PreviewData()
@@ -224,12 +221,13 @@ public partial class MainWindow : Window
 
     public async Task CaptureUiAsync(string folder)
     {
+        Directory.CreateDirectory(folder);
         ShowAccountOffer();
         await CaptureViewAsync(this, Path.Combine(folder, "connection.png"));
         Page("settings");
         await CaptureViewAsync(this, Path.Combine(folder, "settings.png"));
 
-        var loginWindow = new LoginWindow { Owner = this };
+        var loginWindow = new AuthDialog(this, SkipSessionAction);
         loginWindow.Show();
         await CaptureViewAsync(loginWindow, Path.Combine(folder, "login.png"));
         loginWindow.Close();

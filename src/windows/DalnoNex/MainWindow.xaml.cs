@@ -285,7 +285,7 @@ public partial class MainWindow : Window
             if (!exiting) Render();
         }
     }
-    private async void AccountRefresh_Click(object sender, RoutedEventArgs e) => await RefreshAccountAsync();
+    private async void AccountRefresh_Click(object sender, RoutedEventArgs e) => await RefreshAccountAsync(false);
     private async void Trial_Click(object sender, RoutedEventArgs e)
     {
         if (!SignedIn || busy || exiting || trial?.Eligible != true || !await operation.WaitAsync(0)) return;
