@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using DalnoNex.Core;
 
 namespace DalnoNex;
@@ -205,6 +208,245 @@ public partial class MainWindow : System.Windows.Window
         CancelActivity = new System.Windows.Controls.Button();
         CancelActivity.Click += CancelActivity_Click;
         ActivityText = new System.Windows.Controls.TextBlock();
+
+        // The plainest layout: navigation column, header, notice, workspace with the three pages, activity bar.
+        Title = "Cosmos";
+        Width = 1120;
+        Height = 800;
+        MinWidth = 900;
+        MinHeight = 700;
+        Style = (Style)FindResource("CosmosWindow");
+        var muted = (Brush)FindResource("Muted");
+        var card = new SolidColorBrush(Color.FromRgb(21, 29, 48));
+        var line = new SolidColorBrush(Color.FromRgb(44, 56, 81));
+        T Label<T>(T control, string text, double top = 8) where T : ContentControl
+        {
+            control.Content = text;
+            control.Margin = new Thickness(0, top, 8, 0);
+            return control;
+        }
+        TextBlock Text(TextBlock block, double size = 14, bool quiet = false, string? text = null)
+        {
+            block.FontSize = size;
+            block.TextWrapping = TextWrapping.Wrap;
+            if (quiet) block.Foreground = muted;
+            if (text is not null) block.Text = text;
+            return block;
+        }
+        StackPanel Stack(params UIElement[] children)
+        {
+            var stack = new StackPanel();
+            foreach (var child in children) stack.Children.Add(child);
+            return stack;
+        }
+        StackPanel Row(params UIElement[] children)
+        {
+            var row = Stack(children);
+            row.Orientation = Orientation.Horizontal;
+            return row;
+        }
+        Border Card(Border border, UIElement child)
+        {
+            border.Background = card;
+            border.BorderBrush = line;
+            border.BorderThickness = new Thickness(1);
+            border.CornerRadius = new CornerRadius(16);
+            border.Padding = new Thickness(22);
+            border.Margin = new Thickness(0, 0, 0, 14);
+            border.Child = child;
+            return border;
+        }
+
+        var navigation = Stack(Text(new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 24) }, 22, text: "Cosmos"),
+            Label(HomeNav, "Подключение"), Label(ServersNav, "Серверы"), Label(SettingsNav, "Настройки"),
+            Label(cabinetNavButton, "Личный кабинет ↗", 32), Label(telegramButton, "Новости в Telegram ↗"));
+        navigation.Margin = new Thickness(20, 24, 12, 20);
+
+        Label(HeaderAccountButton, "Войти", 0);
+        HeaderAccountButton.VerticalAlignment = VerticalAlignment.Top;
+        DockPanel.SetDock(HeaderAccountButton, Dock.Right);
+        var header = new DockPanel { Margin = new Thickness(0, 24, 24, 14) };
+        header.Children.Add(HeaderAccountButton);
+        header.Children.Add(Stack(Text(PageTitle, 28), Text(PageSubtitle, 14, true)));
+        Text(Notice);
+        Card(NoticeBox, Notice).Visibility = Visibility.Collapsed;
+
+        WelcomeArtColumn.Width = new GridLength(330);
+        var welcome = new Grid();
+        welcome.ColumnDefinitions.Add(new ColumnDefinition());
+        welcome.ColumnDefinitions.Add(WelcomeArtColumn);
+        welcome.Children.Add(Stack(Text(WelcomeTitle, 30), Text(WelcomeDescription, 15, true),
+            Row(Label(WelcomeLogin, "Войти", 18), Label(WelcomeRegister, "Создать аккаунт", 18))));
+        WelcomeLogin.Style = (Style)FindResource("Primary");
+        WelcomeArt.Children.Add(new System.Windows.Shapes.Ellipse { Width = 150, Height = 150, Fill = (Brush)FindResource("Accent"), Opacity = 0.8 });
+        WelcomeArt.Children.Add(Text(new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 14, 0, 0) }, 13, true, "Один аккаунт — все ваши устройства"));
+        Grid.SetColumn(WelcomeArt, 1);
+        welcome.Children.Add(WelcomeArt);
+        Card(WelcomePanel, welcome);
+
+        TrialButton.Style = (Style)FindResource("Primary");
+        Card(AccountOffer, Stack(Text(OfferTitle, 22), Text(OfferDescription, 14, true),
+            Row(Label(TrialButton, "Активировать 3 дня бесплатно", 16), Label(OfferCabinetButton, "Выбрать подписку в личном кабинете ↗", 16),
+                Label(accountRefreshButton, "Обновить аккаунт", 16))));
+
+        StateDot.Width = StateDot.Height = 8;
+        StateDot.Margin = new Thickness(0, 0, 8, 0);
+        StateBadge.Child = Row(StateDot, Text(ConnectionTag, 11));
+        ((StackPanel)StateBadge.Child).VerticalAlignment = VerticalAlignment.Center;
+        StateBadge.Padding = new Thickness(12, 5, 12, 5);
+        StateBadge.CornerRadius = new CornerRadius(12);
+        StateBadge.Background = new SolidColorBrush(Color.FromRgb(15, 21, 37));
+        StateBadge.HorizontalAlignment = HorizontalAlignment.Center;
+        PowerHalo.Width = PowerHalo.Height = 170;
+        PowerHalo.Fill = (Brush)FindResource("Accent");
+        PowerHalo.Opacity = 0.15;
+        PowerHalo.RenderTransformOrigin = new Point(0.5, 0.5);
+        PowerHalo.RenderTransform = new ScaleTransform();
+        ConnectionSpinner.Data = Geometry.Parse("M 75,5 A 70,70 0 0 1 145,75");
+        ConnectionSpinner.Stroke = (Brush)FindResource("Accent");
+        ConnectionSpinner.StrokeThickness = 4;
+        ConnectionSpinner.Width = ConnectionSpinner.Height = 150;
+        ConnectionSpinner.RenderTransformOrigin = new Point(0.5, 0.5);
+        ConnectionSpinner.RenderTransform = new RotateTransform();
+        ConnectionSpinner.Visibility = Visibility.Collapsed;
+        PowerButton.Content = "⏻";
+        PowerButton.FontSize = 44;
+        PowerButton.Width = PowerButton.Height = 116;
+        PowerButton.Style = (Style)FindResource("Primary");
+        System.Windows.Automation.AutomationProperties.SetName(PowerButton, "Подключиться или отключиться");
+        var power = new Grid { Width = 170, Height = 170, Margin = new Thickness(0, 16, 0, 12) };
+        power.Children.Add(PowerHalo);
+        power.Children.Add(ConnectionSpinner);
+        power.Children.Add(PowerButton);
+        var serverCard = new DockPanel { Margin = new Thickness(0, 18, 0, 0) };
+        DockPanel.SetDock(HomeServerFlag, Dock.Left);
+        DockPanel.SetDock(chooseServerButton, Dock.Right);
+        HomeServerFlag.Margin = new Thickness(0, 0, 12, 0);
+        serverCard.Children.Add(HomeServerFlag);
+        serverCard.Children.Add(Label(chooseServerButton, "Выбрать сервер", 0));
+        serverCard.Children.Add(Stack(Text(ServerCardName, 16), Text(ServerLatency, 12, true)));
+        var connection = Stack(StateBadge, power, Text(ConnectionTitle, 24), Text(ConnectionDetail, 14, true), serverCard,
+            Label(AutoButton, "Подобрать рабочий сервер", 14));
+        ConnectionTitle.HorizontalAlignment = ConnectionDetail.HorizontalAlignment = HorizontalAlignment.Center;
+        Card(ConnectionPanel, connection);
+
+        Card(SubscriptionPanel, Stack(Text(ProfileTitle, 18), Text(ProfileDetail, 13, true),
+            Row(Label(RefreshButton, "Обновить аккаунт"), Label(profileCabinetButton, "Личный кабинет ↗"))));
+        Card(ModePanel, Stack(Text(new TextBlock(), 18, text: "Режим подключения"), Text(ModeHint, 13, true),
+            Label(modeSettingsButton, "Изменить режим")));
+        modeSettingsButton.HorizontalAlignment = HorizontalAlignment.Left;
+        var home = Stack(WelcomePanel, AccountOffer, ConnectionPanel, SubscriptionPanel, ModePanel);
+        home.Margin = new Thickness(0, 0, 24, 24);
+        HomePage.Content = home;
+        HomePage.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+
+        ServerDetailColumn.Width = new GridLength(280);
+        ServersPage.ColumnDefinitions.Add(new ColumnDefinition());
+        ServersPage.ColumnDefinitions.Add(ServerDetailColumn);
+        foreach (var height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
+            ServersPage.RowDefinitions.Add(new RowDefinition { Height = height });
+        ServersPage.Margin = new Thickness(0, 0, 24, 20);
+        var search = new DockPanel();
+        DockPanel.SetDock(PingButton, Dock.Right);
+        search.Children.Add(Label(PingButton, "Проверить отклик", 0));
+        ServerSearch.Height = 36;
+        ServerSearch.VerticalContentAlignment = VerticalAlignment.Center;
+        ServerSearch.Margin = new Thickness(0, 0, 8, 0);
+        ServerSearch.ToolTip = "Поиск по названию";
+        System.Windows.Automation.AutomationProperties.SetName(ServerSearch, "Поиск сервера");
+        search.Children.Add(ServerSearch);
+        FilterAll.CommandParameter = "all";
+        FilterWorking.CommandParameter = "working";
+        FilterFavorites.CommandParameter = "favorites";
+        var filters = Row(Label(FilterAll, "Все"), Label(FilterWorking, "Рабочие"), Label(FilterFavorites, "Избранные"), Label(SortServersCheck, "Сначала быстрые"));
+        SortServersCheck.VerticalAlignment = VerticalAlignment.Center;
+        filters.Margin = new Thickness(0, 0, 0, 10);
+        Grid.SetRow(filters, 1);
+        ServerList.Background = (Brush)FindResource("Bg");
+        ServerList.Foreground = Foreground;
+        ServerList.BorderThickness = new Thickness(0);
+        ServerList.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        ScrollViewer.SetVerticalScrollBarVisibility(ServerList, ScrollBarVisibility.Auto);
+        ScrollViewer.SetHorizontalScrollBarVisibility(ServerList, ScrollBarVisibility.Disabled);
+        Text(NoServers, 14, true).Margin = new Thickness(12);
+        var list = new Grid();
+        list.Children.Add(ServerList);
+        list.Children.Add(NoServers);
+        Grid.SetRow(list, 2);
+        var footer = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(ConnectSelectedButton, Dock.Right);
+        Label(ConnectSelectedButton, "Подключиться →", 0).Style = (Style)FindResource("Primary");
+        ConnectSelectedButton.MinWidth = 180;
+        footer.Children.Add(ConnectSelectedButton);
+        footer.Children.Add(Text(ServersCount, 13, true));
+        ServersCount.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetRow(footer, 3);
+        Card(ServerDetailPanel, Stack(DetailFlag, Text(DetailServerName, 18), Text(DetailPing, 13)));
+        ServerDetailPanel.Margin = new Thickness(14, 0, 0, 0);
+        Grid.SetColumn(ServerDetailPanel, 1);
+        Grid.SetRowSpan(ServerDetailPanel, 4);
+        foreach (var part in new UIElement[] { search, filters, list, footer, ServerDetailPanel }) ServersPage.Children.Add(part);
+        search.Margin = new Thickness(0, 0, 0, 10);
+
+        ProxyRadio.GroupName = TunRadio.GroupName = "mode";
+        SignOutButton.HorizontalAlignment = AccountSignInButton.HorizontalAlignment = RoutingButton.HorizontalAlignment
+            = UpdateButton.HorizontalAlignment = installButton.HorizontalAlignment = HorizontalAlignment.Left;
+        UpdateProgress.Height = 6;
+        UpdateProgress.Maximum = 100;
+        UpdateProgress.Margin = new Thickness(0, 10, 0, 0);
+        UpdateProgress.Visibility = Visibility.Collapsed;
+        var settingsStack = Stack(
+            Card(new Border(), Stack(Text(new TextBlock(), 18, text: "Аккаунт"), Text(AccountName, 14, true),
+                Row(Label(AccountSignInButton, "Войти", 12), Label(SignOutButton, "Выйти из аккаунта", 12)))),
+            Card(new Border(), Stack(Text(new TextBlock(), 18, text: "Режим подключения"),
+                Label(ProxyRadio, "Системный прокси — для браузеров и совместимых приложений", 12),
+                Label(TunRadio, "Весь компьютер (TUN) — нужны права администратора"))),
+            Card(new Border(), Stack(Text(new TextBlock(), 18, text: "Исключения"), Text(RoutingSummary, 13, true),
+                Label(RoutingButton, "Настроить сайты и программы", 12))),
+            Card(new Border(), Stack(Text(new TextBlock(), 18, text: "Обновления"), Text(UpdateText, 13, true, "Установлена версия 0.3.3."),
+                Label(UpdateButton, "Проверить обновления", 12), UpdateProgress)),
+            Card(new Border(), Stack(Text(new TextBlock(), 18, text: "Windows"),
+                Label(TrayCheck, "Сворачивать в трей при закрытии окна", 12),
+                Label(installButton, "Создать ярлыки и открывать ссылки dalnonex://", 12))));
+        settingsStack.Margin = new Thickness(0, 0, 24, 24);
+        SettingsPage.Content = settingsStack;
+        SettingsPage.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+
+        Workspace.Children.Add(HomePage);
+        Workspace.Children.Add(ServersPage);
+        Workspace.Children.Add(SettingsPage);
+
+        var activityRow = new DockPanel();
+        DockPanel.SetDock(CancelActivity, Dock.Right);
+        activityRow.Children.Add(Label(CancelActivity, "Отменить", 0));
+        activityRow.Children.Add(Text(ActivityText, 13));
+        ActivityText.VerticalAlignment = VerticalAlignment.Center;
+        ActivityBar.Child = activityRow;
+        ActivityBar.Padding = new Thickness(24, 10, 24, 10);
+        ActivityBar.Background = card;
+        ActivityBar.Visibility = Visibility.Collapsed;
+
+        var main = new Grid();
+        foreach (var height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star) })
+            main.RowDefinitions.Add(new RowDefinition { Height = height });
+        main.Children.Add(header);
+        Grid.SetRow(NoticeBox, 1);
+        NoticeBox.Margin = new Thickness(0, 0, 24, 14);
+        main.Children.Add(NoticeBox);
+        Grid.SetRow(Workspace, 2);
+        main.Children.Add(Workspace);
+        var root = new Grid();
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        root.ColumnDefinitions.Add(new ColumnDefinition());
+        root.RowDefinitions.Add(new RowDefinition());
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.Children.Add(new Border { Background = new SolidColorBrush(Color.FromRgb(15, 21, 37)), Child = navigation });
+        Grid.SetColumn(main, 1);
+        root.Children.Add(main);
+        Grid.SetRow(ActivityBar, 1);
+        Grid.SetColumnSpan(ActivityBar, 2);
+        root.Children.Add(ActivityBar);
+        Content = root;
     }
 
     sealed record ServerRow(System.Windows.Controls.ListBoxItem Item, System.Windows.Controls.TextBlock Title, System.Windows.Controls.TextBlock Status, System.Windows.Controls.TextBlock SelectedHint, System.Windows.Controls.Button Favorite);
