@@ -11,7 +11,7 @@ public class ApiCollection;
 [Collection("api")]
 public class AccountTests : IDisposable
 {
-    readonly ConnectServer server = new(SubscriptionTests.FreePort(), ["trojan://p@127.0.0.1:1#A", "trojan://p@127.0.0.1:2#B"]);
+    readonly ConnectServer server = new(TunnelService.FreePort(), ["trojan://p@127.0.0.1:1#A", "trojan://p@127.0.0.1:2#B"]);
     readonly List<string> log = [];
 
     public AccountTests()
@@ -101,7 +101,7 @@ public class AccountTests : IDisposable
         var error = await Assert.ThrowsAsync<AccountApiException>(() => api.GetAccountAsync(session.Token!, None));
         Assert.True(AccountSignInPolicy.IsExpired(error));
 
-        Environment.SetEnvironmentVariable("DALNONEX_API_URL", $"http://127.0.0.1:{SubscriptionTests.FreePort()}/");
+        Environment.SetEnvironmentVariable("DALNONEX_API_URL", $"http://127.0.0.1:{TunnelService.FreePort()}/");
         using var silent = new AccountApi();
         var failure = await Assert.ThrowsAsync<AccountApiException>(() => silent.GetAccountAsync("t", None));
         Assert.Equal("network_error", failure.Code);

@@ -67,7 +67,7 @@ public class SubscriptionTests
     public async Task FetchSendsDeviceAndReadsHeaders()
     {
         using var server = new HttpListener();
-        int port = FreePort();
+        int port = TunnelService.FreePort();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         string? hwid = null, agent = null;
@@ -121,14 +121,5 @@ public class SubscriptionTests
         Assert.InRange(restored.EffectiveReservedSeconds()!.Value, 200, 300);
         File.WriteAllText(Path.Combine(LocalStore.DirectoryPath, "settings.json"), "{broken");
         Assert.ThrowsAny<System.Text.Json.JsonException>(LocalStore.Load);
-    }
-
-    internal static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -12,7 +12,7 @@ public sealed class ProbeListener : IDisposable
 
     public ProbeListener()
     {
-        var url = $"http://127.0.0.1:{SubscriptionTests.FreePort()}/";
+        var url = $"http://127.0.0.1:{TunnelService.FreePort()}/";
         http.Prefixes.Add(url);
         http.Start();
         Environment.SetEnvironmentVariable("DALNONEX_PROBE_URL", url + "generate_204");
@@ -47,7 +47,7 @@ public class TunnelTests : IClassFixture<ProbeListener>, IDisposable
     [Fact]
     public async Task ConnectsThroughListeningServerAndStops()
     {
-        using var tunnel = new TunnelService(Engine, data, SubscriptionTests.FreePort());
+        using var tunnel = new TunnelService(Engine, data, TunnelService.FreePort());
         var steps = new List<string>();
         tunnel.StatusChanged += steps.Add;
         await tunnel.StartAsync(Server(OpenPort), false, CancellationToken.None);
@@ -62,11 +62,11 @@ public class TunnelTests : IClassFixture<ProbeListener>, IDisposable
     [Fact]
     public async Task ClosedServerPortFailsAndLeavesNothingRunning()
     {
-        using var tunnel = new TunnelService(Engine, data, SubscriptionTests.FreePort());
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => tunnel.StartAsync(Server(SubscriptionTests.FreePort()), false, CancellationToken.None));
+        using var tunnel = new TunnelService(Engine, data, TunnelService.FreePort());
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => tunnel.StartAsync(Server(TunnelService.FreePort()), false, CancellationToken.None));
         Assert.Contains("доступ в интернет", error.Message);
         Assert.False(tunnel.IsRunning);
-        using var missing = new TunnelService(Path.Combine(data, "no-engine"), data, SubscriptionTests.FreePort());
+        using var missing = new TunnelService(Path.Combine(data, "no-engine"), data, TunnelService.FreePort());
         await Assert.ThrowsAsync<System.ComponentModel.Win32Exception>(() => missing.StartAsync(Server(OpenPort), false, CancellationToken.None));
     }
 
@@ -74,7 +74,7 @@ public class TunnelTests : IClassFixture<ProbeListener>, IDisposable
     public async Task ProbeMeasuresOnlyServersThatReachTheInternet()
     {
         Assert.True(await TunnelService.ProbeServerAsync(Engine, data, Server(OpenPort), CancellationToken.None) > 0);
-        Assert.Null(await TunnelService.ProbeServerAsync(Engine, data, Server(SubscriptionTests.FreePort()), CancellationToken.None));
+        Assert.Null(await TunnelService.ProbeServerAsync(Engine, data, Server(TunnelService.FreePort()), CancellationToken.None));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => TunnelService.ProbeServerAsync(Engine, data, Server(OpenPort), new CancellationToken(true)));
         Assert.Empty(Directory.GetDirectories(data));
     }
@@ -82,7 +82,7 @@ public class TunnelTests : IClassFixture<ProbeListener>, IDisposable
     [Fact]
     public async Task ChecksAllAndPicksAWorkingServerThroughTheEngine()
     {
-        var servers = new[] { Server(SubscriptionTests.FreePort()), Server(OpenPort), Server(SubscriptionTests.FreePort()) };
+        var servers = new[] { Server(TunnelService.FreePort()), Server(OpenPort), Server(TunnelService.FreePort()) };
         Task<long?> Probe(ServerProfile server, CancellationToken ct) => TunnelService.ProbeServerAsync(Engine, data, server, ct);
         var working = new List<string>();
         await ServerHealthChecker.CheckAsync(servers, Probe, r => { if (r.LatencyMs is not null) lock (working) working.Add(r.Server.Id); return Task.CompletedTask; }, 4, CancellationToken.None);

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using DalnoNex.Core;
 using DalnoNex.Stubs;
 
 namespace DalnoNex.Tests;
@@ -8,7 +9,7 @@ namespace DalnoNex.Tests;
 public class UpdateTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory().FullName;
-    readonly ConnectServer server = new(SubscriptionTests.FreePort(), []);
+    readonly ConnectServer server = new(TunnelService.FreePort(), []);
 
     public UpdateTests()
     {
