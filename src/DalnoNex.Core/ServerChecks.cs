@@ -19,6 +19,8 @@ public static class ServerHealthChecker
             foreach (var server in servers)
             {
                 await slots.WaitAsync(ct);
+                // A slot freed as cancellation arrives may still be granted: start nothing more then.
+                if (ct.IsCancellationRequested) break;
                 running.Add(RunAsync(server));
             }
         }
