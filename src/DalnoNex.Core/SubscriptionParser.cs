@@ -210,7 +210,7 @@ public static class SubscriptionParser
         };
         var q = new Dictionary<string, string>
         {
-            ["sni"] = Text(json, "sni", Text(json, "host", Text(json, "add"))),
+            ["sni"] = new[] { Text(json, "sni"), Text(json, "host"), Text(json, "add") }.FirstOrDefault(s => s != "", ""),
             ["host"] = Text(json, "host"),
             ["path"] = Text(json, "path", "/"),
             ["serviceName"] = Text(json, "path"),

@@ -25,8 +25,7 @@ public partial class MainWindow
     {
         var scope = new ServerProbeScope { owner = this };
         bool failed = latency.TryGetValue(server.Id, out var port) && port is null
-            || scope.FailedCheckRank(server) == 1
-            || RecentCheck(server.Id, out var delay) && delay >= (long)SelectionOptions.ProbeTimeout.TotalMilliseconds + 2_000;
+            || scope.FailedCheckRank(server) == 1;
         return failed ? long.MaxValue : scope.LatencyRank(server);
     }
 

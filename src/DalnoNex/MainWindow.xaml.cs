@@ -403,14 +403,14 @@ namespace DalnoNex
                     .ToArray();
                 var progress = new Progress<ServerProbeProgress>(p =>
                 {
-                    checkingServers.Add(p.Server.Id);
+                    checkingServers.Remove(p.Server.Id);
                     if (p.Result.Success)
                     {
                         connectionChecks[p.Server.Id] = (p.Result.LatencyMs!.Value, DateTimeOffset.UtcNow);
                     }
                     else if (p.Result.TimedOut)
                     {
-                        connectionChecks[p.Server.Id] = ((long)SelectionOptions.ProbeTimeout.TotalMilliseconds + 2_000, DateTimeOffset.UtcNow);
+                        connectionChecks[p.Server.Id] = (null, DateTimeOffset.UtcNow);
                     }
                     else
                     {

@@ -15,7 +15,7 @@ public class SubscriptionTests
     [Fact]
     public void ParsesEachLinkSchemeFromBase64Body()
     {
-        var vmess = B64($$"""{"add":"vm.example","port":"443","id":"{{Uuid}}","net":"ws","path":"/ws","host":"cdn.example","tls":"tls","ps":"VMess"}""");
+        var vmess = B64($$"""{"add":"vm.example","port":"443","id":"{{Uuid}}","net":"ws","path":"/ws","host":"cdn.example","tls":"tls","sni":"","ps":"VMess"}""");
         var links = string.Join('\n',
             $"vless://{Uuid}@vl.example:443?security=reality&pbk={Key}&sid=ab&sni=www.example.com&flow=xtls-rprx-vision#%F0%9F%87%A9%F0%9F%87%AA%20Germany",
             "trojan://secret@tr.example:8443?type=grpc&serviceName=svc#Trojan",
@@ -31,6 +31,7 @@ public class SubscriptionTests
         Assert.Equal(Key, vless.Outbound["tls"]!["reality"]!["public_key"]!.ToString());
         Assert.Equal("grpc", profile.Servers[1].Outbound["transport"]!["type"]!.ToString());
         Assert.Equal("cdn.example", profile.Servers[2].Outbound["transport"]!["headers"]!["Host"]!.ToString());
+        Assert.Equal("cdn.example", profile.Servers[2].Outbound["tls"]!["server_name"]!.ToString());
         Assert.Equal("pass", profile.Servers[3].Outbound["password"]!.ToString());
         Assert.Equal(("Мой Cosmos", 30L, 1000L), (profile.Title, profile.UsedBytes, profile.TotalBytes));
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1900000000), profile.ExpiresAt);

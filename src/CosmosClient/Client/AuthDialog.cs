@@ -132,7 +132,7 @@ public sealed class AuthDialog : Window
                 Content = item.Item1, Padding = new(3, 3, 10, 3), Background = Brushes.Transparent,
                 BorderThickness = new(0), FontSize = 11
             };
-            document.Click += (_, _) => Launch(item.Item2);
+            document.Click += (_, _) => { try { Launch(item.Item2); } catch (AccountApiException e) { error.Text = e.Message; } };
             documents.Children.Add(document);
         }
         consentGroup.Children.Add(documents);
@@ -142,7 +142,7 @@ public sealed class AuthDialog : Window
         reset.FontSize = 12;
         reset.Padding = new(0, 4, 0, 6);
         reset.HorizontalAlignment = HorizontalAlignment.Right;
-        reset.Click += (_, _) => Launch("https://vendor-portal.example/cabinet");
+        reset.Click += (_, _) => { try { Launch("https://vendor-portal.example/cabinet"); } catch (AccountApiException e) { error.Text = e.Message; } };
         form.Children.Add(reset);
         codeTitle.Margin = new(0, 10, 0, 12);
         codeGroup.Children.Add(codeTitle);
@@ -176,7 +176,7 @@ public sealed class AuthDialog : Window
             FontWeight = FontWeights.SemiBold, Margin = new(0, 12, 0, 18) });
         browser.Children.Add(browserText);
         var reopen = new Button { Content = "Открыть страницу ещё раз", Margin = new(0, 20, 0, 12) };
-        reopen.Click += (_, _) => { if (browserUrl is not null) Launch(browserUrl); };
+        reopen.Click += (_, _) => { try { if (browserUrl is not null) Launch(browserUrl); } catch (AccountApiException e) { error.Text = e.Message; } };
         browser.Children.Add(reopen);
         back.Click += async (_, _) => { await CancelBrowserAsync(); if (!closed) Configure(register); };
         browser.Children.Add(back);
