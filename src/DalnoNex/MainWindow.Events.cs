@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 using Forms = System.Windows.Forms;
 
 namespace DalnoNex;
@@ -18,7 +17,7 @@ public partial class MainWindow : Window
             if (autoTun)
             {
                 settings.Tun = true;
-                ((ToggleButton)TunRadio).IsChecked = true;
+                TunRadio.IsChecked = true;
                 await ConnectAsync();
             }
         }
@@ -27,7 +26,7 @@ public partial class MainWindow : Window
     }
 
     async void OnClosingAsync(object? sender, CancelEventArgs e)
-    { if (exiting) return; e.Cancel = true; if (((ToggleButton)TrayCheck).IsChecked == true && !App.Preview) { Hide(); tray.ShowBalloonTip(1500, "Cosmos работает в трее", "Откройте Cosmos рядом с часами. Для завершения выберите «Выйти».", Forms.ToolTipIcon.Info); }
+    { if (exiting) return; e.Cancel = true; if (TrayCheck.IsChecked == true && !App.Preview) { Hide(); tray.ShowBalloonTip(1500, "Cosmos работает в трее", "Откройте Cosmos рядом с часами. Для завершения выберите «Выйти».", Forms.ToolTipIcon.Info); }
       else await ExitAsync(); }
     void OnTimerTick(object? sender, EventArgs e)
     { if (tunnel.IsRunning && !connecting) { ConnectionDetail.Text = $"{Selected?.Name} · {DateTimeOffset.Now - connectedAt:hh\\:mm\\:ss}"; } }
