@@ -56,10 +56,10 @@ public partial class App : Application
             MainWindow window = new(e.Args.Contains("--connect-tun"));
             MainWindow = window;
             window.Show();
-            int flag = e.Args.ToList().IndexOf("--capture-ui");
-            if (flag >= 0 && e.Args.Length > flag + 1)
+            int captureIndex = System.Array.IndexOf(e.Args, "--capture-ui");
+            if (captureIndex >= 0 && e.Args.Length > captureIndex + 1)
             {
-                await window.CaptureUiAsync(e.Args[flag + 1]);
+                await window.CaptureUiAsync(e.Args[captureIndex + 1]);
                 return;
             }
             if (link != "") await window.ImportDeepLinkAsync(link);

@@ -103,10 +103,9 @@ public sealed class AuthDialog : Window
             BorderBrush = new SolidColorBrush(Color.FromRgb(46, 55, 78)),
             BorderThickness = new(1), CornerRadius = new(19), Margin = new(12, 12, 12, 8), Child = root
         };
-        var shell = card;
         Content = new ScrollViewer
         {
-            Content = shell,
+            Content = card,
             Background = (Brush)FindResource("Bg"),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled

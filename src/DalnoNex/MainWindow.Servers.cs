@@ -368,7 +368,7 @@ namespace DalnoNex
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                     catch { latency[server.Id] = null; return; }
                 }
-                finally { slots.Release(); int n = ++finished; activity = $"Проверяем порты: {finished} из {servers.Length}"; ActivityText.Text = activity; }
+                finally { slots.Release(); finished++; activity = $"Проверяем порты: {finished} из {servers.Length}"; ActivityText.Text = activity; }
             }));
         }
 
