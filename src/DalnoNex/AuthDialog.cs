@@ -123,15 +123,15 @@ public sealed class AuthDialog : Window
         consent.Margin = new(0, 4, 0, 2);
         consentGroup.Children.Add(consent);
         var documents = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        foreach (var item in new[] { ("Оферта", "https://vendor-portal.example/offer"),
+        foreach (var item in new (string Title, string Url)[] { ("Оферта", "https://vendor-portal.example/offer"),
                                      ("Конфиденциальность", "https://vendor-portal.example/privacy") })
         {
             var document = new Button
             {
-                Content = item.Item1, Padding = new(3, 3, 10, 3), Background = Brushes.Transparent,
+                Content = item.Title, Padding = new(3, 3, 10, 3), Background = Brushes.Transparent,
                 BorderThickness = new(0), FontSize = 11
             };
-            document.Click += (_, _) => { try { Launch(item.Item2); } catch (AccountApiException e) { error.Text = e.Message; } };
+            document.Click += (_, _) => { try { Launch(item.Url); } catch (AccountApiException e) { error.Text = e.Message; } };
             documents.Children.Add(document);
         }
         consentGroup.Children.Add(documents);

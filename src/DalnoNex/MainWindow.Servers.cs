@@ -250,9 +250,9 @@ namespace DalnoNex
         bool RecentCheck(string id, out long? delay)
         {
             delay = default;
-            if (!connectionChecks.TryGetValue(id, out var check) || DateTimeOffset.UtcNow - check.Item2 > TimeSpan.FromMinutes(15))
+            if (!connectionChecks.TryGetValue(id, out var check) || DateTimeOffset.UtcNow - check.CheckedAt > TimeSpan.FromMinutes(15))
                 return false;
-            delay = check.Item1;
+            delay = check.LatencyMs;
             return true;
         }
 

@@ -214,12 +214,12 @@ public partial class MainWindow : Window
         settings.FavoriteServerIds.Clear();
         BuildServers();
 
-        foreach (var size in new[] { (900d, 700d), (1120d, 800d), (1920d, 1080d) })
+        foreach (var size in new (double Width, double Height)[] { (900d, 700d), (1120d, 800d), (1920d, 1080d) })
         {
-            Width = size.Item1; Height = size.Item2;
-            await CaptureViewAsync(this, Path.Combine(folder, $"servers-142-{size.Item1}.png"));
+            Width = size.Width; Height = size.Height;
+            await CaptureViewAsync(this, Path.Combine(folder, $"servers-142-{size.Width}.png"));
             var point = ConnectSelectedButton.TransformToAncestor(Workspace).Transform(new Point(0, ConnectSelectedButton.ActualHeight));
-            Assert(point.Y <= Workspace.ActualHeight + 1 && ConnectSelectedButton.ActualWidth > 150, $"connect button visible at {size.Item1}");
+            Assert(point.Y <= Workspace.ActualHeight + 1 && ConnectSelectedButton.ActualWidth > 150, $"connect button visible at {size.Width}");
         }
         Width = 1120;
         Height = 800;

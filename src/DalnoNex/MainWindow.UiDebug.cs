@@ -32,10 +32,10 @@ public partial class MainWindow : Window
         Directory.CreateDirectory(folder);
         TrayCheck.IsChecked = false;
         List<object> measurements = [];
-        foreach (var size in new[] { (1920.0, 1080.0), (1120.0, 800.0), (900.0, 700.0) })
+        foreach (var size in new (double Width, double Height)[] { (1920.0, 1080.0), (1120.0, 800.0), (900.0, 700.0) })
         {
-            Width = size.Item1;
-            Height = size.Item2;
+            Width = size.Width;
+            Height = size.Height;
             foreach (var view in new[] { "home", "servers", "settings" })
             {
                 Page(view);
@@ -46,12 +46,12 @@ public partial class MainWindow : Window
                 bitmap.Render(element);
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(bitmap));
-                using (var stream = File.Create(Path.Combine(folder, $"{view}-{size.Item1}.png")))
+                using (var stream = File.Create(Path.Combine(folder, $"{view}-{size.Width}.png")))
                     encoder.Save(stream);
                 measurements.Add(new
                 {
                     view,
-                    width = size.Item1,
+                    width = size.Width,
                     background = Background.ToString(),
                     button = AutoButton.Foreground.ToString(),
                     primaryEnabled = PowerButton.IsEnabled,

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
     private DateTimeOffset lastAccountSync = DateTimeOffset.MinValue;
     private string activity = "Выполняем запрос…";
     private readonly Dictionary<string, ServerRow> serverRows = [];
-    private readonly Dictionary<string, (long?, DateTimeOffset)> connectionChecks = [];
+    private readonly Dictionary<string, (long? LatencyMs, DateTimeOffset CheckedAt)> connectionChecks = [];
     private readonly HashSet<string> checkingServers = [];
 
     [DllImport("dwmapi.dll")]
