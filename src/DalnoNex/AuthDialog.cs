@@ -124,7 +124,7 @@ public sealed class AuthDialog : Window
         consentGroup.Children.Add(consent);
         var documents = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         foreach (var item in new (string Title, string Url)[] { ("Оферта", "https://vendor-portal.example/offer"),
-                                     ("Конфиденциальность", "https://vendor-portal.example/privacy") })
+                                                                ("Конфиденциальность", "https://vendor-portal.example/privacy") })
         {
             var document = new Button
             {
