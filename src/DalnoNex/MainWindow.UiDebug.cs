@@ -20,7 +20,6 @@ using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfSlider = System.Windows.Controls.Slider;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfUserControl = System.Windows.Controls.UserControl;
-using SharpClipboard = System.Windows.Forms.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 
 namespace DalnoNex;
