@@ -52,7 +52,7 @@ public sealed class AuthDialog : Window
         MinWidth = 500;
         MinHeight = 570;
         ResizeMode = ResizeMode.NoResize;
-        MaxHeight = Math.Max(570, SystemParameters.WorkArea.Height - 45);
+        MaxHeight = Math.Max(MinHeight, SystemParameters.WorkArea.Height - 45);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Style = (Style)FindResource("CosmosWindow");
         SourceInitialized += (_, _) =>

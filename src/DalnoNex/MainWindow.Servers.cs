@@ -189,7 +189,7 @@ namespace DalnoNex
         {
             scrollIntent++;
             if (!busy || GetListScroll() is not { } scroll) return;
-            int delta = Math.Max(1, Math.Abs(e.Delta) / 120);
+            int delta = Math.Max(1, Math.Abs(e.Delta) / Mouse.MouseWheelDeltaForOneLine);
             if (SystemParameters.WheelScrollLines < 0)
             {
                 for (int i = 0; i < delta; i++)

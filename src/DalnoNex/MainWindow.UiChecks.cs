@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
         var listScroll = GetListScroll();
         Assert(listScroll.IsEnabled && listScroll.ScrollableHeight > 0, "server scroll viewer stays interactive during active check");
-        ServerList.RaiseEvent(new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, -120) { RoutedEvent = Mouse.PreviewMouseWheelEvent });
+        ServerList.RaiseEvent(new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, -Mouse.MouseWheelDeltaForOneLine) { RoutedEvent = Mouse.PreviewMouseWheelEvent });
         await Task.Delay(60);
         Assert(listScroll.VerticalOffset > 0, $"mouse wheel scrolls while real-check operation is pending (offset {listScroll.VerticalOffset}, viewport {listScroll.ViewportHeight}, extent {listScroll.ExtentHeight})");
         listScroll.ScrollToVerticalOffset(listScroll.ScrollableHeight / 3);
