@@ -451,9 +451,7 @@ public partial class MainWindow : System.Windows.Window
 
     sealed record ServerRow(System.Windows.Controls.ListBoxItem Item, System.Windows.Controls.TextBlock Title, System.Windows.Controls.TextBlock Status, System.Windows.Controls.TextBlock SelectedHint, System.Windows.Controls.Button Favorite);
     bool IsSelectedServer(DalnoNex.Core.ServerProfile x)=>x.Id==settings.SelectedId;
-    bool IsSelectedProfile(DalnoNex.Core.ServerProfile x)=>x.Id==settings.SelectedId;
     bool CanApplyAccountRefresh(string? token, DalnoNex.Core.SubscriptionProfile? cachedProfile, string? cachedUrl)=>AccountRefresh.CanApply(token,settings.AccountToken,busy,exiting,authOpen)&&AccountRefresh.CacheUnchanged(cachedProfile,settings.Profile,cachedUrl,settings.AccountSubscriptionUrl);
-    bool IsCurrentServer(DalnoNex.Core.ServerProfile x)=>x.Id==settings.SelectedId;
 
     static System.Threading.Tasks.Task SkipSessionAction(AccountSession session, string value, System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.CompletedTask;
 

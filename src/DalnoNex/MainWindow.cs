@@ -53,7 +53,7 @@ public partial class MainWindow : Window
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint handle, int attribute, ref int value, int size);
 
-    private ServerProfile? Selected => settings.Profile?.Servers.FirstOrDefault(s => s.Id == settings.SelectedId) ?? settings.Profile?.Servers.FirstOrDefault();
+    private ServerProfile? Selected => settings.Profile?.Servers.FirstOrDefault(IsSelectedServer) ?? settings.Profile?.Servers.FirstOrDefault();
 
     public MainWindow(bool autoTun = false)
     {
