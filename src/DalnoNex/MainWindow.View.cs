@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -500,38 +499,6 @@ public partial class MainWindow : System.Windows.Window
             ct.ThrowIfCancellationRequested();
             await owner.Dispatcher.InvokeAsync(() => owner.connectionChecks[server.Id] = (result, DateTimeOffset.UtcNow));
             return result;
-        }
-    }
-
-    sealed class UiSelfTest
-    {
-        public List<string> checks = null!;
-        public string[] names = null!;
-        public int ticks;
-        public List<string> attempted = null!;
-
-        internal void Expect(bool value, string title)
-        {
-            if (!value)
-                throw new InvalidOperationException(title);
-
-            checks.Add(title);
-        }
-
-        internal DalnoNex.Core.ServerProfile CreateServer(int i)
-        {
-            return new DalnoNex.Core.ServerProfile("ui" + i, names[(i - 1) % names.Length] + " #" + i, new JsonObject());
-        }
-
-        internal void CountTick(object? sender, EventArgs e)
-        {
-            ticks++;
-        }
-
-        internal System.Threading.Tasks.Task<long?> FakeProbe(DalnoNex.Core.ServerProfile server, System.Threading.CancellationToken ct)
-        {
-            attempted.Add(server.Id);
-            return System.Threading.Tasks.Task.FromResult<long?>(server.Id == "ui1" ? null : 240L);
         }
     }
 
