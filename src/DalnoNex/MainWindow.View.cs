@@ -502,10 +502,9 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    sealed partial class WindowHooks
+    sealed class WindowHooks
     {
         public MainWindow owner = null!;
-        public bool autoTun;
         public Action firstAction = null!;
         public Action secondAction = null!;
         public Func<System.Threading.Tasks.Task> startTask = null!;
@@ -519,29 +518,6 @@ public partial class MainWindow : System.Windows.Window
         {
             int darkMode = 1;
             DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(owner).Handle, 20, ref darkMode, 4);
-        }
-
-        internal void ShowLog(string s)
-        {
-            owner.Dispatcher.InvokeAsync(() =>
-            {
-                if (s.Length < 600)
-                    owner.ShowNotice(s);
-
-                owner.Render();
-            });
-        }
-
-        internal void ShowRequested(object? sender, EventArgs e)
-        {
-            owner.Dispatcher.Invoke(RestoreWindow);
-        }
-
-        internal void RestoreWindow()
-        {
-            owner.Show();
-            owner.WindowState = System.Windows.WindowState.Normal;
-            owner.Activate();
         }
 
         internal void TrayOpenRequested(object? sender, EventArgs e)

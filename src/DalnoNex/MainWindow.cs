@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         this.autoTun = autoTun;
-        var hooks = new WindowHooks { owner = this, autoTun = autoTun };
+        var hooks = new WindowHooks { owner = this };
         SizeChanged += hooks.Window_SizeChanged;
         SourceInitialized += (_, _) =>
         {
