@@ -38,12 +38,7 @@ public partial class MainWindow
         {
             try
             {
-                var sync = new AccountRefresh(accounts.GetAccountAsync,
-                    static async (url, device, ct) =>
-                    {
-                        using SubscriptionClient client = new();
-                        return await client.FetchAsync(url, device, ct).ConfigureAwait(false);
-                    }, accounts.GetTrialStatusAsync);
+                var sync = new AccountRefresh(accounts.GetAccountAsync, FetchProfileAsync, accounts.GetTrialStatusAsync);
                 var result = await sync.LoadAsync(token, deviceId, lifetime.Token);
                 if (!CanApplyAccountRefresh(token, currentProfile, cachedUrl)) return;
                 if (!await operation.WaitAsync(0)) return;

@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         trial = new TrialStatus(true, null, false);
         Render();
         await CaptureViewAsync(this, Path.Combine(folder, "new-account.png"));
-        var auth = new AuthDialog(this, static (_, _, _) => Task.CompletedTask);
+        var auth = new AuthDialog(this, SkipSessionAction);
         auth.Show();
         await CaptureViewAsync(auth, Path.Combine(folder, "login.png"));
         auth.PreviewMode(registration: true);
