@@ -33,9 +33,9 @@ public partial class MainWindow : Window
     async void OnActivatedAsync(object? sender, EventArgs e)
     { if (startupReady && !App.Preview && !authOpen && DateTimeOffset.UtcNow - lastAccountSync > TimeSpan.FromSeconds(15)) await RefreshAccountAsync(true); }
 
-    async Task ShutdownAsync()
+    async Task DisconnectAsync()
     { if (busy || exiting) return; busy = true; try { await tunnel.StopAsync(); } catch (Exception ex) { ShowNotice(SafeMessage(ex)); } finally { busy = false; Render(); } }
-    async void OnTrayStopClickAsync(object? sender, EventArgs e) => await Dispatcher.InvokeAsync<Task>(ShutdownAsync);
+    async void OnTrayStopClickAsync(object? sender, EventArgs e) => await Dispatcher.InvokeAsync<Task>(DisconnectAsync);
     async void OnTrayExitClickAsync(object? sender, EventArgs e) => await Dispatcher.InvokeAsync<Task>(ExitAsync);
 
     void ShowTunnelNotice(string message)
