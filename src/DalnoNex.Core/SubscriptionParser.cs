@@ -59,7 +59,7 @@ public static class SubscriptionParser
                 if (!line.StartsWith('#')) Safe(() => ParseLink(line), servers, warnings);
         }
         if (servers.Count == 0)
-            throw new SubscriptionException((warnings.FirstOrDefault() ?? "В подписке пока нет доступных серверов. Проверьте её срок действия."));
+            throw new SubscriptionException(warnings.FirstOrDefault() ?? "В подписке пока нет доступных серверов. Проверьте её срок действия.");
 
         var values = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in (userInfo ?? "").Split(';'))
