@@ -7,16 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using DalnoNex.Core;
-using WpfApplication = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfSlider = System.Windows.Controls.Slider;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using MessageBox = System.Windows.MessageBox;
 
 namespace DalnoNex;
 
