@@ -19,7 +19,7 @@ public static class SubscriptionParser
         if (!text.StartsWith('[') && !text.StartsWith('{') && !text.Contains("://"))
         {
             try { text = DecodeBase64(text).Trim(); }
-            catch (FormatException) { throw new SubscriptionException("Не удалось прочитать подписку. Проверьте ссылку."); }
+            catch (Exception exception) when (exception is FormatException or DecoderFallbackException) { throw new SubscriptionException("Не удалось прочитать подписку. Проверьте ссылку."); }
         }
 
         var servers = new List<ServerProfile>();
@@ -79,7 +79,7 @@ public static class SubscriptionParser
             {
                 name = DecodeBase64(name[7..]);
             }
-            catch (FormatException) { name = "Cosmos"; }
+            catch (Exception exception) when (exception is FormatException or DecoderFallbackException) { name = "Cosmos"; }
         }
         return new SubscriptionProfile(
             url,

@@ -299,7 +299,7 @@ public sealed class AuthDialog : Window
         {
             if (register && challenge is null)
             {
-                var started = await api.RegisterStartAsync(email.Text, password.Password, life.Token);
+                var started = await api.RegisterStartAsync(email.Text.Trim(), password.Password, life.Token);
                 if (closed) return;
                 challenge = started.Id;
                 codeTitle.Text = "Введите 6 цифр из письма на " + email.Text.Trim();
@@ -309,7 +309,7 @@ public sealed class AuthDialog : Window
                 return;
             }
             var session = register ? await api.RegisterVerifyAsync(challenge!, code.Text.Trim(), life.Token)
-                                   : await api.LoginAsync(email.Text, password.Password, life.Token);
+                                   : await api.LoginAsync(email.Text.Trim(), password.Password, life.Token);
             life.Token.ThrowIfCancellationRequested();
             if (closed) return;
             await accept(session, email.Text.Trim(), life.Token);
@@ -352,7 +352,7 @@ public sealed class AuthDialog : Window
         SetWorking(true);
         try
         {
-            var started = await api.RegisterStartAsync(email.Text, password.Password, life.Token);
+            var started = await api.RegisterStartAsync(email.Text.Trim(), password.Password, life.Token);
             if (closed) return;
             challenge = started.Id;
             code.Clear();

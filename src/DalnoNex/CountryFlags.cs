@@ -27,7 +27,7 @@ public static class CountryFlags
         var runes = name.TrimStart().EnumerateRunes().Take(2).ToArray();
         if (runes.Length == 2 && runes.All(IsIndicator))
             return string.Concat(runes.Select(r => (char)('A' + r.Value - 0x1F1E6)));
-        if (IsoPrefix.Match(name) is { Success: true } prefix) return prefix.Groups[1].Value;
+        if (IsoPrefix.Match(name.TrimStart()) is { Success: true } prefix) return prefix.Groups[1].Value;
         return Countries.FirstOrDefault(c => name.Contains(c.Name, StringComparison.OrdinalIgnoreCase)).Code;
     }
 

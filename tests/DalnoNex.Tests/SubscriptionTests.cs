@@ -65,6 +65,16 @@ public class SubscriptionTests
     }
 
     [Fact]
+    public void BytesThatAreNotUtf8GiveSubscriptionErrorOrDefaultTitle()
+    {
+        var notUtf8 = Convert.ToBase64String([0xC3, 0x28, 0xFF]);
+        var error = Assert.Throws<SubscriptionException>(() => SubscriptionParser.Parse(notUtf8, "u"));
+        Assert.Contains("Не удалось прочитать подписку", error.Message);
+        var profile = SubscriptionParser.Parse("trojan://p@t.example:443#T", "u", title: "base64:" + notUtf8);
+        Assert.Equal(("Cosmos", "T"), (profile.Title, profile.Servers[0].Name));
+    }
+
+    [Fact]
     public async Task FetchSendsDeviceAndReadsHeaders()
     {
         using var server = new HttpListener();
